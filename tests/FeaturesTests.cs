@@ -1,0 +1,130 @@
+using System;
+
+namespace BrandingTool.Tests
+{
+    using System.Collections.Generic;
+    using System.Diagnostics;
+    using System.Drawing;
+    using System.IO;
+    using System.Linq;
+    using System.Reflection;
+    using System.Windows.Forms;
+    using Microsoft.Win32;
+    using Xunit;
+
+    // One class: Features keeps its tree and feature list in static fields.
+    public class FeaturesTests : IDisposable
+    {
+        private readonly string m_dir = Path.Combine(Path.GetTempPath(), "BrandingToolTests." + Guid.NewGuid());
+        private readonly Form1 m_form = new Form1();
+
+        public FeaturesTests()
+        {
+            Directory.CreateDirectory(m_dir);
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey("Software\\BrandingTool"))
+            {
+                key.SetValue("ToolPath", m_dir);
+            }
+            m_form.Show();
+        }
+
+        public void Dispose()
+        {
+            m_form.Dispose();
+            Directory.Delete(m_dir, true);
+        }
+
+        private string MakePackage(string name, string query = null)
+        {
+            string path = Path.Combine(m_dir, name);
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            Run("msibuild", "\"" + path + "\" -i \"" + Path.Combine(dir, "Property.idt") + "\" -i \""
+                + Path.Combine(dir, "Feature.idt") + "\"" + (query == null ? "" : " -q \"" + query + "\""));
+            return path;
+        }
+
+        private static string Run(string program, string arguments)
+        {
+            ProcessStartInfo info = new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true };
+            using (Process process = Process.Start(info))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+                return output;
+            }
+        }
+
+        private static Features.feature F(string name)
+        {
+            return Features.g_featureList[name];
+        }
+
+        // as the user does: select the node and press Space on it
+        private static void Press(string name)
+        {
+            TreeView tree = F(name).TreeNode.TreeView;
+            tree.SelectedNode = F(name).TreeNode;
+            Raise(tree, "OnKeyDown", new KeyEventArgs(Keys.Space));
+        }
+
+        private static void Raise(TreeView tree, string method, EventArgs e)
+        {
+            tree.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(tree, new object[] { e });
+        }
+
+        private static void AssertFeature(string name, bool value, bool enable)
+        {
+            Assert.True(value == F(name).Value, name + " value");
+            Assert.True(enable == F(name).Enable, name + " enable");
+            Assert.True(value == F(name).TreeNode.Checked, name + " check");
+        }
+
+        [Fact]
+        public void OpenShowsEachFeatureAndReplacesTheTree()
+        {
+            m_form.OpenPackage(MakePackage("first.msi"));
+
+            Assert.StartsWith("Core Components\0", F("CoreFeature").TreeNode.Text);
+            AssertFeature("CoreFeature", true, true);
+            AssertFeature("SACMonitor", true, true);            // Level = INSTALLLEVEL
+            AssertFeature("AntiKeyLogger", false, true);        // Level above it
+            AssertFeature("LegacyAPI", true, false);            // Attributes 24
+            Assert.Equal(Color.Gray, F("LegacyAPI").TreeNode.ForeColor);
+
+            m_form.OpenPackage(MakePackage("second.msi", "UPDATE Feature SET Title='Tools' WHERE Feature='SACTools'"));
+
+            Assert.Equal(29, Features.g_featureList.Count);
+            Assert.Equal(6, F("CoreFeature").TreeNode.TreeView.Nodes.Count);
+            Assert.StartsWith("Tools\0", F("SACTools").TreeNode.Text);
+        }
+
+        [Fact]
+        public void SaveWritesTheChosenFeatures()
+        {
+            string path = MakePackage("save.msi");
+            m_form.OpenPackage(path);
+            Press("SACTools");
+            m_form.SavePackage();
+
+            Dictionary<string, string[]> rows = Run("msiinfo", "export \"" + path + "\" Feature")
+                .Split('\n').Skip(3).Where(line => line.Length > 0).Select(line => line.TrimEnd('\r').Split('\t'))
+                .ToDictionary(row => row[0]);
+            Assert.Equal(new[] { "0", "8" }, new[] { rows["SACTools"][5], rows["SACTools"][7] });
+            Assert.Equal(new[] { "3", "8" }, new[] { rows["CoreFeature"][5], rows["CoreFeature"][7] });
+            Assert.Equal(new[] { "3", "24" }, new[] { rows["LegacyAPI"][5], rows["LegacyAPI"][7] });
+        }
+
+        [Fact]
+        public void OpenWithoutToolPathFails()
+        {
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey("Software\\BrandingTool"))
+            {
+                key.DeleteValue("ToolPath");
+            }
+
+            myCustomException error = Assert.Throws<myCustomException>(() => m_form.OpenPackage(MakePackage("no-tool.msi")));
+            Assert.Equal("Please Provide the path for Customization Tool through registry.", error.Message);
+        }
+    }
+}

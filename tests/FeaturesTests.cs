@@ -68,6 +68,14 @@ namespace BrandingTool.Tests
             Raise(tree, "OnKeyDown", new KeyEventArgs(Keys.Space));
         }
 
+        private static void ClickTitle(string name)
+        {
+            Rectangle bounds = F(name).TreeNode.Bounds;
+            MouseEventArgs click = new MouseEventArgs(MouseButtons.Left, 1, bounds.X + 5, bounds.Y + bounds.Height / 2, 0);
+            Raise(F(name).TreeNode.TreeView, "OnMouseDown", click);
+            Raise(F(name).TreeNode.TreeView, "OnMouseUp", click);
+        }
+
         private static void Raise(TreeView tree, string method, EventArgs e)
         {
             tree.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(tree, new object[] { e });
@@ -125,6 +133,108 @@ namespace BrandingTool.Tests
 
             myCustomException error = Assert.Throws<myCustomException>(() => m_form.OpenPackage(MakePackage("no-tool.msi")));
             Assert.Equal("Please Provide the path for Customization Tool through registry.", error.Message);
+        }
+
+        [Fact]
+        public void SelectingOrCheckingShowsTheDescription()
+        {
+            m_form.OpenPackage(MakePackage("description.msi"));
+            Control description = m_form.Controls.Find("lblDescription", true)[0];
+
+            Press("eTokenVirtual");
+            Assert.StartsWith("Support for virtual tokens\0", description.Text);
+            ClickTitle("IDPrime");
+            Assert.StartsWith("Support for IDPrime cards\0", description.Text);
+            AssertFeature("IDPrime", true, true);
+        }
+
+        [Fact]
+        public void CheckSetsChildrenAndParentButNoGreyNode()
+        {
+            m_form.OpenPackage(MakePackage("tree.msi"));
+
+            Press("CAPI");
+            AssertFeature("eTokenCAPI", false, true);
+            AssertFeature("IDPrimeCAPI", false, true);
+            Press("SACService");
+            Assert.True(F("Services").TreeNode.Checked);
+            Press("SACMonitor");
+            AssertFeature("Services", false, true);
+            Press("SACMonitor");
+            AssertFeature("Services", true, true);
+            Press("LegacyAPI");
+            AssertFeature("LegacyAPI", true, false);
+        }
+
+        [Fact]
+        public void IDGoModes()
+        {
+            m_form.OpenPackage(MakePackage("idgo.msi"));
+
+            Press("IDGoMinidriver");
+            AssertFeature("CoreFeature", false, false);
+            AssertFeature("SACTools", false, false);
+            AssertFeature("IDGoPKCS11", false, true);
+            Press("IDGoPKCS11");
+            AssertFeature("CoreFeature", true, false);
+            AssertFeature("IDPrime", true, false);
+            AssertFeature("CAPI", false, false);
+            AssertFeature("IDPrimeKSP", false, false);
+            Press("IDGoPKCS11");
+            AssertFeature("CoreFeature", false, false);
+            Press("IDGoMinidriver");
+            AssertFeature("CoreFeature", true, true);
+            AssertFeature("CAPI", true, true);
+            Press("IDGoCompatibleMode");
+            AssertFeature("IDGoMinidriver", true, true);
+            AssertFeature("eTokenPKCS11", true, false);
+            AssertFeature("KSP", false, false);
+        }
+
+        [Fact]
+        public void ETokenJavaSetsItsDrivers()
+        {
+            m_form.OpenPackage(MakePackage("java.msi"));
+
+            Press("eTokenJava");
+            AssertFeature("eTokenDrivers", true, true);
+            AssertFeature("CAPI", true, false);
+            AssertFeature("KSP", true, false);
+            Press("eTokenJava");
+            AssertFeature("eTokenDrivers", false, true);
+            AssertFeature("eTokenCAPI", false, true);
+            AssertFeature("CNG", true, true);
+
+            Press("IDGoCompatibleMode");
+            Press("eTokenJava");
+            Press("eTokenJava");
+            Assert.False(F("CAPI").Enable);
+        }
+
+        [Fact]
+        public void AntiScreenCaptureNeedsAntiKeyLogger()
+        {
+            m_form.OpenPackage(MakePackage("anti.msi"));
+
+            Press("AntiScreenCapture");
+            AssertFeature("AntiKeyLogger", true, true);
+            Press("AntiKeyLogger");
+            AssertFeature("AntiScreenCapture", false, true);
+        }
+
+        [Fact]
+        public void CreateFeaturesAddsANode()
+        {
+            m_form.OpenPackage(MakePackage("create.msi"));
+            Features features = m_form.Controls.OfType<Features>().Single();
+
+            features.CreateFeatures(false, true, true, "Extra", "An extra feature", "Extra Tools", F("Applications"));
+            features.UpdateValue();
+
+            Assert.Same(F("Applications").TreeNode, F("Extra").TreeNode.Parent);
+            Assert.Equal("Extra Tools", F("Extra").TreeNode.Text);
+            AssertFeature("Extra", true, false);
+            Assert.Equal(Color.Gray, F("Extra").TreeNode.ForeColor);
         }
     }
 }

@@ -199,7 +199,7 @@ namespace BrandingTool
                             throw new myCustomException(myCustomExceptionStr);
                         }
                     }
-                    feature newF = new feature((att & 16) == 0 ? true : false, (iLevel <= installLevel) ? true : false,
+                    feature newF = new feature((att & 16) == 0 ? true : false, (iLevel > 0 && iLevel <= installLevel) ? true : false,
                         true, featureName, strProductLang, strProductLang2);
                     // cleanup
                     MsiInterop.MsiCloseHandle(hRec);
@@ -287,7 +287,7 @@ namespace BrandingTool
                     {
                         UpdateValue(true);
                         g_featureList["IDGoPKCS11"].Value = true;
-                        UpdateValue(true);
+                        UpdateValue(false);
                     }
                 }
                 if (e.Node.Name == g_featureList["IDGoPKCS11"].Name)

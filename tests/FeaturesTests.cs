@@ -97,6 +97,7 @@ namespace BrandingTool.Tests
             AssertFeature("CoreFeature", true, true);
             AssertFeature("SACMonitor", true, true);            // Level = INSTALLLEVEL
             AssertFeature("AntiKeyLogger", false, true);        // Level above it
+            AssertFeature("BsecCompatibleMode", false, true);   // Level 0
             AssertFeature("LegacyAPI", true, false);            // Attributes 24
             Assert.Equal(Color.Gray, F("LegacyAPI").TreeNode.ForeColor);
 
@@ -121,6 +122,11 @@ namespace BrandingTool.Tests
             Assert.Equal(new[] { "0", "8" }, new[] { rows["SACTools"][5], rows["SACTools"][7] });
             Assert.Equal(new[] { "3", "8" }, new[] { rows["CoreFeature"][5], rows["CoreFeature"][7] });
             Assert.Equal(new[] { "3", "24" }, new[] { rows["LegacyAPI"][5], rows["LegacyAPI"][7] });
+
+            m_form.OpenPackage(path);
+
+            AssertFeature("SACTools", false, true);
+            AssertFeature("BsecCompatibleMode", false, true);
         }
 
         [Fact]
@@ -189,6 +195,9 @@ namespace BrandingTool.Tests
             AssertFeature("IDGoMinidriver", true, true);
             AssertFeature("eTokenPKCS11", true, false);
             AssertFeature("KSP", false, false);
+            Press("IDGoMinidriver");
+            AssertFeature("IDGoPKCS11", true, true);
+            AssertFeature("CAPI", true, true);
         }
 
         [Fact]

@@ -17,14 +17,12 @@ namespace BrandingTool.Tests
     {
         private readonly string m_dir = Path.Combine(Path.GetTempPath(), "BrandingToolTests." + Guid.NewGuid());
         private readonly Form1 m_form = new Form1();
+        private readonly string m_toolPath = Form1.ReadToolPath();
 
         public FeaturesTests()
         {
             Directory.CreateDirectory(m_dir);
-            using (RegistryKey key = Registry.CurrentUser.CreateSubKey("Software\\BrandingTool"))
-            {
-                key.SetValue("ToolPath", m_dir);
-            }
+            SetToolPath(m_dir);
             m_form.Show();
         }
 
@@ -32,6 +30,20 @@ namespace BrandingTool.Tests
         {
             m_form.Dispose();
             Directory.Delete(m_dir, true);
+            SetToolPath(m_toolPath);
+        }
+
+        // "" leaves no key at all
+        private static void SetToolPath(string path)
+        {
+            Registry.CurrentUser.DeleteSubKeyTree("Software\\BrandingTool", false);
+            if (path != "")
+            {
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey("Software\\BrandingTool"))
+                {
+                    key.SetValue("ToolPath", path);
+                }
+            }
         }
 
         private string MakePackage(string name, string query = null)
@@ -132,10 +144,7 @@ namespace BrandingTool.Tests
         [Fact]
         public void OpenWithoutToolPathFails()
         {
-            using (RegistryKey key = Registry.CurrentUser.CreateSubKey("Software\\BrandingTool"))
-            {
-                key.DeleteValue("ToolPath");
-            }
+            SetToolPath("");
 
             myCustomException error = Assert.Throws<myCustomException>(() => m_form.OpenPackage(MakePackage("no-tool.msi")));
             Assert.Equal("Please Provide the path for Customization Tool through registry.", error.Message);

@@ -36,8 +36,8 @@ namespace BrandingTool
             string szQuery;
             string myCustomExceptionStr = "";
             MsiError cErr;
-            IntPtr hView = Marshal.AllocHGlobal(4);
-            IntPtr hRec = Marshal.AllocHGlobal(4);
+            IntPtr hView = IntPtr.Zero;
+            IntPtr hRec = IntPtr.Zero;
 
             // create view
             szQuery = "SELECT " + "Property" + ", " + "Value" + " FROM " + "Property" + " WHERE " + "Property" + "='" + "INSTALLLEVEL" + "'";
@@ -81,9 +81,6 @@ namespace BrandingTool
                 MsiInterop.MsiViewClose(hView);
                 MsiInterop.MsiCloseHandle(hView);
 
-                Marshal.FreeHGlobal(hRec);
-                Marshal.FreeHGlobal(hView);
-
                 hView = IntPtr.Zero;
                 hRec = IntPtr.Zero;
 
@@ -126,8 +123,8 @@ namespace BrandingTool
             uint size2 = 255;
             string strProductLang2 = new string(' ', (int)size2);
             string myCustomExceptionStr = "";
-            IntPtr hView = Marshal.AllocHGlobal(4);
-            IntPtr hRec = Marshal.AllocHGlobal(4);
+            IntPtr hView = IntPtr.Zero;
+            IntPtr hRec = IntPtr.Zero;
 
             string sql = "SELECT Attributes, Level, Description, Title FROM Feature " +
                  "WHERE Feature ='" + featureName + "'";
@@ -205,8 +202,6 @@ namespace BrandingTool
                     MsiInterop.MsiCloseHandle(hRec);
                     MsiInterop.MsiViewClose(hView);
                     MsiInterop.MsiCloseHandle(hView);
-                    Marshal.FreeHGlobal(hRec);
-                    Marshal.FreeHGlobal(hView);
 
                     return newF;
                 default:
@@ -714,8 +709,8 @@ namespace BrandingTool
                 string szQuery;
                 string myCustomExceptionStr = "";
                 MsiError cErr;
-                IntPtr hView, hRec = Marshal.AllocHGlobal(4);
-                hView = Marshal.AllocHGlobal(4);
+                IntPtr hView, hRec = IntPtr.Zero;
+                hView = IntPtr.Zero;
                 try
                 {
                     if (szFeature != null && szFeature.Contains("'"))
@@ -744,14 +739,12 @@ namespace BrandingTool
                     }
                     MsiInterop.MsiDatabaseCommit(m_dbHandle);
                 }
-                catch (myCustomException) { }
                 finally
                 {
                     // cleanup
                     MsiInterop.MsiCloseHandle(hRec);
                     MsiInterop.MsiViewClose(hView);
-                    Marshal.FreeHGlobal(hRec);
-                    Marshal.FreeHGlobal(hView);
+                    MsiInterop.MsiCloseHandle(hView);
                     hView = IntPtr.Zero;
                     hRec = IntPtr.Zero;
                 }

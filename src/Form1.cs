@@ -2,7 +2,6 @@ using System;
 
 namespace BrandingTool
 {
-    using System.Runtime.InteropServices;
     using System.Windows.Forms;
     using Microsoft.Win32;
     using WindowsInstaller;
@@ -71,7 +70,6 @@ namespace BrandingTool
             if (m_dbHandle != IntPtr.Zero)
             {
                 MsiInterop.MsiCloseHandle(m_dbHandle);
-                Marshal.FreeHGlobal(m_dbHandle);
                 m_dbHandle = IntPtr.Zero;
             }
 
@@ -124,8 +122,15 @@ namespace BrandingTool
 
         private void saveToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            SavePackage();
-            MessageBox.Show(this, "Saved.");
+            try
+            {
+                SavePackage();
+                MessageBox.Show(this, "Saved.");
+            }
+            catch (myCustomException ex)
+            {
+                MessageBox.Show(this, ex.Message);
+            }
         }
 
         private void InitializeComponent()

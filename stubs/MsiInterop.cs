@@ -1,7 +1,7 @@
 // Stand-in for msi.dll, the Windows Installer API, which this machine lacks. It holds only the
 // calls that BrandingTool makes and hands their work to libmsi, the Windows Installer database
-// engine of Debian's package libmsi0. Each handle is a block from Marshal.AllocHGlobal, as the
-// callers free it with Marshal.FreeHGlobal, mapped to its libmsi object.
+// engine of Debian's package libmsi0. Each handle is a small number, as with msi.dll, mapped to
+// its libmsi object.
 using System;
 
 namespace WindowsInstaller
@@ -26,6 +26,7 @@ namespace WindowsInstaller
         private const uint LIBMSI_DB_FLAGS_READONLY = 1;
         private const uint LIBMSI_DB_FLAGS_TRANSACT = 4;
         private static Dictionary<IntPtr, IntPtr> g_handles = new Dictionary<IntPtr, IntPtr>();
+        private static int g_lastHandle = 0;
 
         [DllImport(LibMsi)]
         private static extern IntPtr libmsi_database_new(string path, uint flags, string persist, out IntPtr error);
@@ -155,7 +156,7 @@ namespace WindowsInstaller
             return Result(libmsi_database_commit(db, out error), error);
         }
 
-        // Drops the handle and its object; the block stays the caller's to free.
+        // Drops the handle and its object.
         public static MsiError MsiCloseHandle(IntPtr hAny)
         {
             IntPtr obj = Lookup(hAny);
@@ -181,7 +182,7 @@ namespace WindowsInstaller
             {
                 return Result(0, error, failure);
             }
-            handle = Marshal.AllocHGlobal(IntPtr.Size);
+            handle = (IntPtr)(++g_lastHandle);
             g_handles[handle] = obj;
             return MsiError.NoError;
         }

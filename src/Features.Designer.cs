@@ -118,10 +118,10 @@ namespace BrandingTool
         {
             int att = 0;
             int iLevel = 0;
-            uint size = 255;
-            string strProductLang = new string(' ', (int)size);
-            uint size2 = 255;
-            string strProductLang2 = new string(' ', (int)size2);
+            uint descriptionSize = 255;
+            string strDescription = new string(' ', (int)descriptionSize);
+            uint titleSize = 255;
+            string strTitle = new string(' ', (int)titleSize);
             string myCustomExceptionStr = "";
             IntPtr hView = IntPtr.Zero;
             IntPtr hRec = IntPtr.Zero;
@@ -180,7 +180,7 @@ namespace BrandingTool
                     }
                     if (cErr == 0)
                     {
-                        cErr = MsiInterop.MsiRecordGetString(hRec, 3, strProductLang, ref size);
+                        cErr = MsiInterop.MsiRecordGetString(hRec, 3, strDescription, ref descriptionSize);
                         if (cErr != 0)
                         {
                             myCustomExceptionStr = cErr.ToString();
@@ -189,7 +189,7 @@ namespace BrandingTool
                     }
                     if (cErr == 0)
                     {
-                        cErr = MsiInterop.MsiRecordGetString(hRec, 4, strProductLang2, ref size2);
+                        cErr = MsiInterop.MsiRecordGetString(hRec, 4, strTitle, ref titleSize);
                         if (cErr != 0)
                         {
                             myCustomExceptionStr = cErr.ToString();
@@ -197,7 +197,7 @@ namespace BrandingTool
                         }
                     }
                     feature newF = new feature((att & 16) == 0 ? true : false, (iLevel > 0 && iLevel <= installLevel) ? true : false,
-                        true, featureName, strProductLang, strProductLang2);
+                        true, featureName, strDescription, strTitle);
                     // cleanup
                     MsiInterop.MsiCloseHandle(hRec);
                     MsiInterop.MsiViewClose(hView);

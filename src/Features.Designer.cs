@@ -31,7 +31,7 @@ namespace BrandingTool
             ResourceManager rm = new ResourceManager("BrandingTool.Resources.Resource1", Assembly.GetAssembly(typeof(Form1)));
         }
 
-        public bool GetInstallLevel(IntPtr m_dbHandle)
+        public bool GetInstallLevel(IntPtr dbHandle)
         {
             string szQuery;
             string myCustomExceptionStr = "";
@@ -43,7 +43,7 @@ namespace BrandingTool
             szQuery = "SELECT " + "Property" + ", " + "Value" + " FROM " + "Property" + " WHERE " + "Property" + "='" + "INSTALLLEVEL" + "'";
             try
             {
-                cErr = MsiInterop.MsiDatabaseOpenView(m_dbHandle, szQuery, out hView);
+                cErr = MsiInterop.MsiDatabaseOpenView(dbHandle, szQuery, out hView);
                 if (cErr != 0)
                 {
                     myCustomExceptionStr = "MsiDatabaseOpenView failed with error" + cErr;
@@ -699,12 +699,12 @@ namespace BrandingTool
                 SetParent(TreeNode, Value);
             }
 
-            public void SetInstallLevel(IntPtr m_dbHandle)
+            public void SetInstallLevel(IntPtr dbHandle)
             {
-                SetFeatureInstallLevel(m_dbHandle, Name, Value ? installed : notInstalled, Enable ? enable : disable);
+                SetFeatureInstallLevel(dbHandle, Name, Value ? installed : notInstalled, Enable ? enable : disable);
             }
 
-            private void SetFeatureInstallLevel(IntPtr m_dbHandle, String szFeature, int iLevel, int att)
+            private void SetFeatureInstallLevel(IntPtr dbHandle, String szFeature, int iLevel, int att)
             {
                 string szQuery;
                 string myCustomExceptionStr = "";
@@ -722,7 +722,7 @@ namespace BrandingTool
                     szQuery = "UPDATE Feature SET Level='" + iLevel + "', Attributes='" + att
                         + "' " + "WHERE Feature=" + "'" + szFeature + "'";
 
-                    cErr = MsiInterop.MsiDatabaseOpenView(m_dbHandle, szQuery, out hView);
+                    cErr = MsiInterop.MsiDatabaseOpenView(dbHandle, szQuery, out hView);
                     if (cErr != 0)
                     {
                         myCustomExceptionStr = "MsiDatabaseOpenView failed with error " + cErr;
@@ -737,7 +737,7 @@ namespace BrandingTool
                         myCustomExceptionStr = "MsiViewExecute failed with error " + cErr;
                         throw new myCustomException(myCustomExceptionStr);
                     }
-                    MsiInterop.MsiDatabaseCommit(m_dbHandle);
+                    MsiInterop.MsiDatabaseCommit(dbHandle);
                 }
                 finally
                 {

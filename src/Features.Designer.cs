@@ -6,7 +6,6 @@ namespace BrandingTool
     using System.ComponentModel;
     using System.Windows.Forms;
     using System.Reflection;
-    using System.Runtime.InteropServices;
     using System.Resources;
     using WindowsInstaller;
 
@@ -40,18 +39,18 @@ namespace BrandingTool
             IntPtr hRec = IntPtr.Zero;
 
             // create view
-            szQuery = "SELECT " + "Property" + ", " + "Value" + " FROM " + "Property" + " WHERE " + "Property" + "='" + "INSTALLLEVEL" + "'";
+            szQuery = "SELECT Property, Value FROM Property WHERE Property='INSTALLLEVEL'";
             try
             {
                 cErr = MsiInterop.MsiDatabaseOpenView(dbHandle, szQuery, out hView);
                 if (cErr != 0)
                 {
                     myCustomExceptionStr = "MsiDatabaseOpenView failed with error" + cErr;
-                    throw new myCustomException(myCustomExceptionStr); ;
+                    throw new myCustomException(myCustomExceptionStr);
                 }
 
                 // execute the view
-                cErr = MsiInterop.MsiViewExecute(hView, (IntPtr)0);
+                cErr = MsiInterop.MsiViewExecute(hView, IntPtr.Zero);
                 if (cErr != 0)
                 {
                     myCustomExceptionStr = "MsiViewExecute failed with error " + cErr;
@@ -146,7 +145,7 @@ namespace BrandingTool
             }
 
             // execute the view
-            cErr = MsiInterop.MsiViewExecute(hView, (IntPtr)0);
+            cErr = MsiInterop.MsiViewExecute(hView, IntPtr.Zero);
 
             if (cErr != 0)
             {
@@ -196,7 +195,7 @@ namespace BrandingTool
                             throw new myCustomException(myCustomExceptionStr);
                         }
                     }
-                    feature newF = new feature((att & 16) == 0 ? true : false, (iLevel > 0 && iLevel <= installLevel) ? true : false,
+                    feature newF = new feature((att & 16) == 0, iLevel > 0 && iLevel <= installLevel,
                         true, featureName, strDescription, strTitle);
                     // cleanup
                     MsiInterop.MsiCloseHandle(hRec);
@@ -720,17 +719,17 @@ namespace BrandingTool
 
                     // create view
                     szQuery = "UPDATE Feature SET Level='" + iLevel + "', Attributes='" + att
-                        + "' " + "WHERE Feature=" + "'" + szFeature + "'";
+                        + "' WHERE Feature='" + szFeature + "'";
 
                     cErr = MsiInterop.MsiDatabaseOpenView(dbHandle, szQuery, out hView);
                     if (cErr != 0)
                     {
                         myCustomExceptionStr = "MsiDatabaseOpenView failed with error " + cErr;
-                        throw new myCustomException(myCustomExceptionStr); ;
+                        throw new myCustomException(myCustomExceptionStr);
                     }
 
                     // execute the view
-                    cErr = MsiInterop.MsiViewExecute(hView, (IntPtr)0);
+                    cErr = MsiInterop.MsiViewExecute(hView, IntPtr.Zero);
                     if (cErr != 0)
                     {
 

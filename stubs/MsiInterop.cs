@@ -71,7 +71,7 @@ namespace WindowsInstaller
             return NewHandle(libmsi_query_new(db, szQuery, out error), error, MsiError.BadQuerySyntax, out phView);
         }
 
-        // hRecord: only (IntPtr)0, no parameters, is passed
+        // hRecord: only IntPtr.Zero, no parameters, is passed
         public static MsiError MsiViewExecute(IntPtr hView, IntPtr hRecord)
         {
             IntPtr error;

@@ -79,10 +79,6 @@ namespace BrandingTool
                 MsiInterop.MsiCloseHandle(hRec);
                 MsiInterop.MsiViewClose(hView);
                 MsiInterop.MsiCloseHandle(hView);
-
-                hView = IntPtr.Zero;
-                hRec = IntPtr.Zero;
-
             }
             return true;
         }
@@ -708,8 +704,7 @@ namespace BrandingTool
                 string szQuery;
                 string myCustomExceptionStr = "";
                 MsiError cErr;
-                IntPtr hView, hRec = IntPtr.Zero;
-                hView = IntPtr.Zero;
+                IntPtr hView = IntPtr.Zero;
                 try
                 {
                     if (szFeature != null && szFeature.Contains("'"))
@@ -741,11 +736,8 @@ namespace BrandingTool
                 finally
                 {
                     // cleanup
-                    MsiInterop.MsiCloseHandle(hRec);
                     MsiInterop.MsiViewClose(hView);
                     MsiInterop.MsiCloseHandle(hView);
-                    hView = IntPtr.Zero;
-                    hRec = IntPtr.Zero;
                 }
             }
         }
